@@ -154,6 +154,7 @@ namespace TelroNex
         private readonly EngineConfig config;
         private readonly TimeSpan period = TimeSpan.FromMinutes(10);
         private Timer timer;
+        private readonly object syncRoot = new object();
         private readonly TraceSource traceSource;
 
         public SynchronizationService(TraceSource traceSource)
@@ -176,11 +177,14 @@ namespace TelroNex
             traceSource.TraceEvent(TraceEventType.Information, 8, "Initialization complete");
 
             ServicePointManager.Expect100Continue = true;
-            ServicePointManager.SecurityProtocol = (SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         }
 
         void TimerCallback(object state)
         {
+            if (false == Monitor.TryEnter(syncRoot))
+                return;
+
             try
             {
                 Engine.Instance.SetLdapConnectionParams(
@@ -208,6 +212,10 @@ namespace TelroNex
             catch(Exception e)
             {
                 traceSource.TraceEvent(TraceEventType.Error, 2, e.ToString());
+            }
+            finally
+            {
+                Monitor.Exit(syncRoot);
             }
         }
 

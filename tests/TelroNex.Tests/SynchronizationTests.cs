@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Threading;
 using System.Web.Script.Serialization;
 using LdapSynchronizationEngine;
 using Xunit;
@@ -43,7 +44,10 @@ namespace TelroNex.Tests
         [Fact]
         public void TimerCallbackSynchronizesRelatedGroupsIntoNorvinix()
         {
+            var thread = new Thread(Run);
+            thread.Start();
             Run();
+            thread.Join();
             var users = Users();
             Assert.Equal(new[] { "alice", "bob", "carol" }, users.Keys.OrderBy(k => k));
             Assert.Equal("Alice Smith|alice@example.com|+1 555 0101|Sales", string.Join("|", users["alice"]["name"], users["alice"]["email"], users["alice"]["phone"], users["alice"]["group"]));
