@@ -205,7 +205,7 @@ namespace TelroNex
 
                 Engine.Instance.SetRelations(config.NorvinixLdapRelations);
 
-                Engine.Instance.SeMapping(config.Mapping);
+                Engine.Instance.SetMapping(config.Mapping);
 
                 Engine.Instance.Synchronize(message => traceSource.TraceEvent(TraceEventType.Information, 8, $"Synchronize Engine: {message}"));
             }

@@ -45,7 +45,7 @@ namespace LdapSynchronizationEngine
             this.relations = relations;
         }
 
-        public void SeMapping(List<MappingItem> mapping)
+        public void SetMapping(List<MappingItem> mapping)
         {
             this.mapping = mapping;
         }
